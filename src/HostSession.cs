@@ -26,7 +26,7 @@ namespace RDP4me
         /// <summary>
         /// One-byte message types read from and written to the channel.
         /// </summary>
-        private const byte MsgInfo = 1, MsgError = 2, MsgFrame = 10, MsgAck = 11, MsgClipboard = 20,
+        public const byte MsgInfo = 1, MsgError = 2, MsgFrame = 10, MsgAck = 11, MsgClipboard = 20,
                            MsgMouseMove = 30, MsgMouseButton = 31, MsgMouseWheel = 32, MsgKey = 40, MsgBye = 99;
 
         /// <summary>
