@@ -158,8 +158,8 @@ namespace RDP4me
                 {
                     host = s.Substring(1, rb - 1);
                     // The check rb + 2 < s.Length requires at least one character after "]:"
-                    // before parsing a port.
-                    if (rb + 2 < s.Length && s[rb + 1] == ':') int.TryParse(s.Substring(rb + 2), out port);
+                    // before parsing a port; a non-numeric port falls back to the default.
+                    if (rb + 2 < s.Length && s[rb + 1] == ':' && !int.TryParse(s.Substring(rb + 2), out port)) port = DefaultPort;
                 }
                 return;
             }

@@ -94,6 +94,7 @@ namespace RDP4me
                 {
                     ch.Send(MsgError, Wire.Utf8("Počítač je práve ovládaný v inej relácii."));
                     ch.Shutdown();
+                    ch.Close();
                     return;
                 }
                 new HostSession(ch, viewerId, ui).Start();
