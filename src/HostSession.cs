@@ -188,16 +188,16 @@ namespace RDP4me
                         // The layouts are: move is two ints; button is two bytes then two ints;
                         // wheel is an int then a flag byte; key is two ints then two flag bytes.
                         // Shorter payloads are ignored.
-                        if (d.Length >= 8) Injector.MoveTo(I(d, 0), I(d, 4));
+                        if (d.Length >= 8) Injector.MoveTo(ReadInt(d, 0), ReadInt(d, 4));
                         break;
                     case MsgMouseButton:
-                        if (d.Length >= 10) Injector.Button(d[0], d[1] != 0, I(d, 2), I(d, 6));
+                        if (d.Length >= 10) Injector.Button(d[0], d[1] != 0, ReadInt(d, 2), ReadInt(d, 6));
                         break;
                     case MsgMouseWheel:
-                        if (d.Length >= 5) Injector.Wheel(I(d, 0), d[4] != 0);
+                        if (d.Length >= 5) Injector.Wheel(ReadInt(d, 0), d[4] != 0);
                         break;
                     case MsgKey:
-                        if (d.Length >= 10) Injector.Key(I(d, 0), I(d, 4), d[8] != 0, d[9] != 0);
+                        if (d.Length >= 10) Injector.Key(ReadInt(d, 0), ReadInt(d, 4), d[8] != 0, d[9] != 0);
                         break;
                     case MsgClipboard:
                         _ui.OnRemoteClipboard(Wire.Utf8(d));
@@ -250,6 +250,6 @@ namespace RDP4me
         /// <summary>
         /// Reads four bytes at off as an int in the machine's byte order.
         /// </summary>
-        private static int I(byte[] d, int off) { return BitConverter.ToInt32(d, off); }
+        private static int ReadInt(byte[] d, int off) { return BitConverter.ToInt32(d, off); }
     }
 }
