@@ -236,8 +236,8 @@ namespace RDP4me
                         if (snap != null) break;
                         // If a capture takes 15 ms, the loop sleeps 25 ms, so attempts come about
                         // every 40 ms. A capture of 40 ms or more gets no sleep.
-                        int slept = 40 - (int)(clock.ElapsedMilliseconds - before);
-                        if (slept > 0) Thread.Sleep(slept);
+                        int pause = 40 - (int)(clock.ElapsedMilliseconds - before);
+                        if (pause > 0) Thread.Sleep(pause);
                     }
                     if (!_running) return;
                     _ch.Send(MsgFrame, snap);
